@@ -65,12 +65,12 @@ namespace LocationFinder.Core
         private static MonoBehaviour _host;
 
         /// <summary>
-        /// Starts initialisation. Safe to call multiple times — only runs once.
+        /// Starts initialisation. Safe to call multiple times — runs once per world.
         /// </summary>
         public static void BeginInit(MonoBehaviour host)
         {
-            // Later calls return here, and so do calls made after Shutdown.
-            if (_initStarted || _shutdown) return;
+            // Later calls return here until Shutdown clears _initStarted for the next world.
+            if (_initStarted) return;
             _initStarted = true;
             _shutdown    = false;
             _host        = host;

@@ -246,7 +246,7 @@ public class Player : Humanoid
     internal float m_lookPitch;
     private Vector3 m_moveDir;
 
-    public float LookYaw => m_lookYaw.Yaw;
+    public float LookYaw => (m_lookYaw.Yaw % 360f + 360f) % 360f;
 
     protected override void Awake() { base.Awake(); m_localPlayer = this; }
     protected override void OnDestroy() { base.OnDestroy(); if (m_localPlayer == this) m_localPlayer = null; }

@@ -35,6 +35,12 @@ namespace StandIn
                 foreach (var t in asm.GetTypes())
                     if (typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
                         add.MakeGenericMethod(t).Invoke(_manager, null);
+            foreach (var m in HarmonyLib.Harmony.GetAllPatchedMethods())
+            {
+                var info = HarmonyLib.Harmony.GetPatchInfo(m);
+                var kinds = new[] { (info.Prefixes.Count, "prefix"), (info.Postfixes.Count, "postfix"), (info.Finalizers.Count, "finalizer") }.Where(k => k.Item1 > 0).Select(k => k.Item2);
+                Engine.Print($"[Info   :  HarmonyX] Patched {m.DeclaringType.Name}.{m.Name} ({string.Join(", ", kinds)})");
+            }
         }
 
         public void LoadWorld(string path)
