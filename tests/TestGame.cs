@@ -29,6 +29,7 @@ namespace LocationFinder.Tests
             // The categories' ticks are static, as they are for one game process.
             for (int i = 0; i < LocationConfig.Categories.Count; i++) LocationConfig.Categories[i].Checked = i < 3;
             LocationConfig.UserCategories.Clear();
+            WorldMapPinner.SetQuickFind(new System.Collections.Generic.List<QuickEntry>());
             _logStart = Engine.Log.Count;
             Session.LoadPlugins(new[] { typeof(LocationFinderPlugin).Assembly });
             Session.LoadWorld(WorldFile(Dir, world));

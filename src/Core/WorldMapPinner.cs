@@ -26,12 +26,14 @@ namespace LocationFinder.Core
         private static readonly List<(string prefab, Vector3 pos)> _locationCache = new List<(string, Vector3)>();
 
         // Exclusive locations — single instance, position unknown until found
-        private static readonly HashSet<string> _exclusiveLocationPrefabs = new HashSet<string>();
+        private static readonly HashSet<string> _exclusiveLocationPrefabs = new HashSet<string>
+            { "Vendor_BlackForest", "Hildir_camp", "BogWitch_Camp" };
         /// <summary>
         /// Maps the name of a loaded object to the single-instance location prefab whose position
         /// it confirms.
         /// </summary>
-        private static readonly Dictionary<string, string> _exclusiveSpawnMarkers = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> _exclusiveSpawnMarkers = new Dictionary<string, string>
+            { { "Haldor", "Vendor_BlackForest" }, { "Hildir", "Hildir_camp" }, { "BogWitch", "BogWitch_Camp" } };
         /// <summary>
         /// The confirmed position per prefab. Other entries of that prefab more than 5 m away are
         /// no longer pinned.
@@ -760,6 +762,8 @@ namespace LocationFinder.Core
             _locationDict = null;
             _locationCache.Clear();
             _chestRegistry.Clear();
+            _qfChests.Clear();
+            _qfStable.Clear();
             LastSearchTerm = null;
             _activeTerms = new string[0];
             _nameField = null;
@@ -976,7 +980,7 @@ namespace LocationFinder.Core
                 // term is used.
                 if (!string.Equals(name, term, StringComparison.OrdinalIgnoreCase)) continue;
                 Vector3 pos = pickable.transform.position;
-                string key = $"pickable_{term}_{Mathf.RoundToInt(pos.x)}_{Mathf.RoundToInt(pos.z)}";
+                string key = $"pickable_{name}_{Mathf.RoundToInt(pos.x)}_{Mathf.RoundToInt(pos.z)}";
                 if (_pins.ContainsKey(key)) return false;
                 _pins[key] = AddPinWithIcon(pos, term, term, Minimap.PinType.Icon3);
                 LocationFinderPlugin.Log.LogInfo($"[LocationFinder] Pickable pinned: '{term}' at {pos}");
@@ -1009,9 +1013,10 @@ namespace LocationFinder.Core
             {
                 if (v == null) continue;
                 string name = v.gameObject.name.Replace("(Clone)", "").Trim();
-                // Bee nests and beehives are skipped in this loop.
+                // Bee nests and beehives get their own pin and no other check in this loop.
                 if (string.Equals(name, "BeeNest", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(name, "Beehive", StringComparison.OrdinalIgnoreCase)) continue;
+                    || string.Equals(name, "Beehive", StringComparison.OrdinalIgnoreCase))
+                { RegisterBeehive(v.transform.position); continue; }
 
                 // A marker settles its location only once. Later sightings go on to the
                 // diagnostics, where the resolved prefab is skipped.
