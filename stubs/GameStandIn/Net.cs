@@ -113,7 +113,8 @@ public class ZRoutedRpc
         else
         {
             string[] hp = address.Split(':');
-            m_client = new TcpClient(hp[0], int.Parse(hp[1]));
+            try { m_client = new TcpClient(hp[0], int.Parse(hp[1])); }
+            catch (SocketException ex) { Engine.Print($"Could not connect to {address}: {ex.Message}"); return; }
             Listen(m_client);
         }
     }
@@ -183,6 +184,7 @@ public class ZRoutedRpc
 
     private void Handle(long sender, string method, ZPackage args)
     {
+        Engine.Print($"RPC {method} from peer {sender}.");
         if (!m_handlers.TryGetValue(method, out var handler)) return;
         var ps = handler.Method.GetParameters();
         var values = new object[ps.Length];
