@@ -82,12 +82,12 @@ namespace LocationFinder.Tests
             try
             {
                 string serverLog = "";
-                server.OutputDataReceived += (_, e) => serverLog += e.Data + "\n";
+                server.OutputDataReceived += (_, e) => { lock (server) serverLog += e.Data + "\n"; };
                 server.BeginOutputReadLine();
                 for (int i = 0; i < 200 && !serverLog.Contains("Ready."); i++) Thread.Sleep(100);
                 using (var g = new TestGame(Client(9001, port), null, "[Servers]", "ServerFullMap = true"))
                 {
-                    for (int i = 0; i < 200 && !g.Log.Contains("Received"); i++) { g.Do("wait 0.1"); Thread.Sleep(20); }
+                    for (int i = 0; i < 400 && !(g.Log.Contains("Received") && serverLog.Contains("RPC")); i++) { g.Do("wait 0.1"); Thread.Sleep(20); }
                     Assert.Contains("Received 6 locations from server.", g.Log);
                     Assert.Contains("RPC TelmeRa_LF_RequestLocations from peer", serverLog);
                     Assert.Contains("Bog Witch | 3000 | 3000", g.Pins);

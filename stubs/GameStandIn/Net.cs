@@ -108,24 +108,26 @@ public class ZRoutedRpc
         {
             m_listener = new TcpListener(IPAddress.Loopback, int.Parse(address));
             m_listener.Start();
-            new Thread(() => { try { while (true) Listen(m_listener.AcceptTcpClient()); } catch (Exception) { } }) { IsBackground = true }.Start();
+            new Thread(() => { try { while (true) Listen(m_listener.AcceptTcpClient(), false); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
         else
         {
             string[] hp = address.Split(':');
             try { m_client = new TcpClient(hp[0], int.Parse(hp[1])); }
             catch (SocketException ex) { Engine.Print($"Could not connect to {address}: {ex.Message}"); return; }
-            Listen(m_client);
+            Listen(m_client, true);
         }
     }
 
-    private void Listen(TcpClient tcp)
+    /// <summary>A client waits for the server's hello, so it knows the server before the world loads, as in the game.</summary>
+    private void Listen(TcpClient tcp, bool waitForHello)
     {
         var stream = tcp.GetStream();
+        var reader = new BinaryReader(stream);
         Send(stream, 0L, "", new ZPackage());   // hello: tells the other side our id
+        if (waitForHello) { m_inbox.Enqueue((stream, reader.ReadBytes(reader.ReadInt32()))); Poll(); }
         new Thread(() =>
         {
-            var reader = new BinaryReader(stream);
             try { while (true) m_inbox.Enqueue((stream, reader.ReadBytes(reader.ReadInt32()))); }
             catch (Exception) { }
         }) { IsBackground = true }.Start();
