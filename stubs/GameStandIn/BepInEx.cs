@@ -62,7 +62,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         public void LogInfo(object data) => StandIn.Engine.Print($"[Info   :{SourceName,10}] {data}");
         public void LogWarning(object data) => StandIn.Engine.Print($"[Warning:{SourceName,10}] {data}");
-        public void LogError(object data) => StandIn.Engine.Print($"[Error  :{SourceName,10}] {data}");
     }
 }
 
