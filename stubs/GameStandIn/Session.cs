@@ -135,8 +135,8 @@ namespace StandIn
                     var chest = Networked(built ? "piece_chest_wood" : "TreasureChest_meadows", Pos(w, 1));
                     if (built) chest.AddComponent<Piece>().m_creator = 1L;
                     var inv = new Inventory("chest", null, 4, 2);
-                    foreach (var name in w[3].Split(','))
-                        inv.GetAllItems().Add(new ItemDrop.ItemData { m_dropPrefab = Item(name), m_shared = Item(name).GetComponent<ItemDrop>().m_itemData.m_shared });
+                    foreach (var item in w[3].Split(',').Select(Item))
+                        inv.GetAllItems().Add(new ItemDrop.ItemData { m_dropPrefab = item, m_shared = item.GetComponent<ItemDrop>().m_itemData.m_shared });
                     var saved = new ZPackage();
                     inv.Save(saved);
                     var zdo = chest.GetComponent<ZNetView>().GetZDO();
