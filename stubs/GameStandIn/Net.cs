@@ -52,7 +52,6 @@ public class ZPackage
     public void Write(int v) => m_writer.Write(v);
     public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
-    public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v);
     public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
@@ -60,7 +59,6 @@ public class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(ReadInt());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
@@ -146,18 +144,9 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
+        // The plug-in's RPCs carry nothing or ZPackages, so only those are packed.
         var args = new ZPackage();
-        foreach (var p in parameters)
-            switch (p)
-            {
-                case int i: args.Write(i); break;
-                case long l: args.Write(l); break;
-                case float f: args.Write(f); break;
-                case bool b: args.Write(b); break;
-                case string s: args.Write(s); break;
-                case ZPackage z: args.Write(z); break;
-                default: throw new ArgumentException("Unsupported RPC parameter " + p?.GetType());
-            }
+        foreach (var p in parameters) args.Write((ZPackage)p);
         if (targetPeerID == m_id) { Handle(m_id, methodName, new ZPackage(args.GetArray())); return; }
         if (m_peers.TryGetValue(targetPeerID, out var peer)) Send(peer, targetPeerID, methodName, args);
         else if (!m_server && m_serverId != 0L) Send(m_peers[m_serverId], targetPeerID, methodName, args);
@@ -190,12 +179,7 @@ public class ZRoutedRpc
         var ps = handler.Method.GetParameters();
         var values = new object[ps.Length];
         values[0] = sender;
-        for (int i = 1; i < ps.Length; i++)
-        {
-            Type t = ps[i].ParameterType;
-            values[i] = t == typeof(int) ? args.ReadInt() : t == typeof(long) ? args.ReadLong() : t == typeof(float) ? args.ReadSingle()
-                : t == typeof(bool) ? args.ReadBool() : t == typeof(string) ? args.ReadString() : (object)args.ReadPackage();
-        }
+        for (int i = 1; i < ps.Length; i++) values[i] = args.ReadPackage();
         handler.DynamicInvoke(values);
     }
 
