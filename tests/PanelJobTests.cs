@@ -45,7 +45,7 @@ namespace LocationFinder.Tests
             string screen = g.Do("key W", "key M", "key Return", "key F5", "key Tab", "key Mouse0", "mouse 990 540", "wait 0.2", "screen");
             Assert.StartsWith("game: player (0, 0) yaw 240, attacks 0 | map Small | menu off | console off | chat off | inventory off", screen);
             Assert.Contains("[Custom Search]", screen);
-            // A map right-click under the panel removes no pin.
+            // A map right-click under the panel removes no pin, then or once the panel closes.
             Assert.Contains("3 pin(s)", g.Do("rightclick 300 -200", "wait 0.1", "pins"));
             // Escape, the key, the ✕ and CLOSE close it; the closing key does not reach the game.
             foreach (var close in new[] { "key Escape", "key Quote", "click ✕", "click CLOSE" })
@@ -53,6 +53,7 @@ namespace LocationFinder.Tests
                 if (!g.Screen.Contains("LOCATION FINDER")) g.Do("key Quote");
                 Assert.Contains("LOCATION FINDER", g.Screen);
                 Assert.DoesNotContain("LOCATION FINDER", g.Do(close, "wait 0.1", "screen"));
+                Assert.Contains("3 pin(s)", g.Do("pins"));
             }
             Assert.Contains("menu off", g.Screen);
             Assert.StartsWith("game: player (0, 1) yaw 270", g.Do("key W", "mouse 1020 540", "wait 0.1", "screen"));

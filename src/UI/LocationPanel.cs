@@ -201,8 +201,8 @@ namespace LocationFinder.UI
             GUIStyle boxBg = new GUIStyle { normal = { background = MakeTex(C_DarkBox) } };
             GUI.Window(WindowId, new Rect(x0, y0, PanelW, PanelH), DrawWindow, "", boxBg);
             // Checked in screen space after drawing. The window is fixed and centred, so this rect
-            // matches it.
-            IsMouseOverPanel = new Rect(x0, y0, PanelW, PanelH).Contains(Event.current.mousePosition);
+            // matches it. A button or key in the window may have closed the panel while drawing.
+            IsMouseOverPanel = _visible && new Rect(x0, y0, PanelW, PanelH).Contains(Event.current.mousePosition);
         }
 
         private void DrawWindow(int id)

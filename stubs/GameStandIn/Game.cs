@@ -92,6 +92,7 @@ public class Minimap : MonoBehaviour
     {
         if (Input.GetKeyDown(KeyCode.M)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         UpdateMap();
+        m_rightClickQueued = false; // a click is input of one frame, whether or not UpdateMap ran
     }
 
     [NI(MethodImplOptions.NoInlining)] public void SetMapMode(MapMode mode) => m_mode = mode;
@@ -101,7 +102,6 @@ public class Minimap : MonoBehaviour
     private void UpdateMap()
     {
         if (m_rightClickQueued) OnMapRightClick();
-        m_rightClickQueued = false;
     }
 
     [NI(MethodImplOptions.NoInlining)] private void OnMapLeftDown() => m_dragging = true;
