@@ -68,6 +68,13 @@ namespace LocationFinder.Tests
                 Assert.Contains("(server — no full location list; searching near you)", g.Log);
                 Assert.Contains("0 pin(s)", g.Pins);
             }
+            // A client in live mode that could not ask its server loads the export once it appears.
+            using (var g = new TestGame(Client(9001, FreePort()), null, "[Servers]", "ServerFullMap = true"))
+            {
+                Assert.Contains("2 pin(s)", g.Do("wait 3", "pins"));
+                File.Copy(Path.Combine(dir, "TelmeRa.LocationFinder.world-9001.txt"), Path.Combine(g.Dir, "TelmeRa.LocationFinder.world-9001.txt"));
+                Assert.Contains("Bog Witch | 3000 | 3000", g.Do("wait 3", "pins"));
+            }
         }
 
         [Fact]

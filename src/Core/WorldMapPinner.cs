@@ -585,9 +585,9 @@ namespace LocationFinder.Core
         private static IEnumerator RequestLocationsFromServer()
         {
             int requestsSent = 0;
-            // Up to 8 attempts 5 s apart, about 40 s in all. The loop ends early once the cache
-            // has entries, for example after an RPC_Locations reply.
-            for (int attempt = 1; attempt <= 8 && !_shutdown && _locationCache.Count == 0; attempt++)
+            // Up to 8 attempts 5 s apart, about 40 s in all. The loop ends early once live mode
+            // ends, for example after an RPC_Locations reply; locations found live do not end it.
+            for (int attempt = 1; attempt <= 8 && !_shutdown && _liveMode; attempt++)
             {
                 // A saved export can appear while waiting, so the local file is tried on every
                 // attempt before the server is asked.
@@ -610,7 +610,7 @@ namespace LocationFinder.Core
                 }
                 yield return new WaitForSeconds(5f);
             }
-            if (!_shutdown && _locationCache.Count == 0)
+            if (!_shutdown && _liveMode)
                 LocationFinderPlugin.Log.LogInfo("[LocationFinder] No full location list for this server world — staying in live mode: locations are pinned as they load around you. For the whole map, load a COPY of this server's world file in single player once (the mod saves its list automatically), then rejoin.");
         }
 

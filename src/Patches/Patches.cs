@@ -175,6 +175,7 @@ public static class Patch_GameCameraUpdateCamera
     private static readonly FieldInfo? s_pitchField = typeof(Player).GetField("m_lookPitch", BindingFlags.Instance | BindingFlags.NonPublic);
     private static Quaternion _savedYaw;
     private static float _savedPitch;
+    private static Player? _savedFor;
 
     [HarmonyPrefix]
     public static bool Prefix()
@@ -189,6 +190,7 @@ public static class Patch_GameCameraUpdateCamera
                 try {
                     _savedYaw = (Quaternion)s_yawField!.GetValue(Player.m_localPlayer)!;
                     _savedPitch = (float)s_pitchField!.GetValue(Player.m_localPlayer)!;
+                    _savedFor = Player.m_localPlayer;
                 } catch { }
             }
             _wasBlocking = true;
@@ -202,13 +204,15 @@ public static class Patch_GameCameraUpdateCamera
             if (_wasBlocking)
             {
                 _wasBlocking = false;
-                if (Player.m_localPlayer != null)
+                // Only the player whose angles were saved gets them back, and only once.
+                if (Player.m_localPlayer != null && Player.m_localPlayer == _savedFor)
                 {
                     try {
                         s_yawField!.SetValue(Player.m_localPlayer, _savedYaw);
                         s_pitchField!.SetValue(Player.m_localPlayer, _savedPitch);
                     } catch { }
                 }
+                _savedFor = null;
                 // Clearing once more on release drops any motion left from the last frame of the
                 // panel.
                 Input.ResetInputAxes();

@@ -15,6 +15,8 @@ namespace LocationFinder.UI
         /// well past CloseCooldown.
         /// </summary>
         private float   _closedAt     = -10f;   // Time.time when last closed
+        private int     _openedFrame  = -1;     // Time.frameCount when last opened
+        private int     _searchedFrame = -1;    // Time.frameCount of the last search
         private const  float CloseCooldown = 0.05f;
         private const  float StatusDuration = 4f;
 
@@ -135,6 +137,7 @@ namespace LocationFinder.UI
         public void Open()
         {
             _visible      = true;
+            _openedFrame  = Time.frameCount;
             // Every open starts scrolled to the top.
             _scrollPos    = Vector2.zero;
             Cursor.lockState = CursorLockMode.None;
@@ -218,8 +221,9 @@ namespace LocationFinder.UI
             {
                 // This runs before the text field is drawn, and e.Use() consumes the key. Escape
                 // and the panel key therefore close the panel instead of being typed into the
-                // search box. Returning skips drawing a closed window.
-                if (e.keyCode == KeyCode.Escape || e.keyCode == LocationFinderPlugin.PanelKey.Value) { Close(); e.Use(); return; }
+                // search box, except for the key that opened it in Update this frame. Returning
+                // skips drawing a closed window.
+                if (e.keyCode == KeyCode.Escape || e.keyCode == LocationFinderPlugin.PanelKey.Value) { if (Time.frameCount != _openedFrame) Close(); e.Use(); return; }
                 if (_tab == 1 && (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter)) { DoSearch(); e.Use(); }
             }
 
@@ -507,6 +511,9 @@ namespace LocationFinder.UI
 
         private void DoSearch()
         {
+            // Update and the window's KeyDown both see Enter in the same frame; it searches once.
+            if (Time.frameCount == _searchedFrame) return;
+            _searchedFrame = Time.frameCount;
             // Whitespace-only input counts as empty.
             string term = _searchInput.Trim();
             if (string.IsNullOrEmpty(term)) { _searchStatus = "Enter a location name."; _statusTimer = 4f; return; }
@@ -544,14 +551,20 @@ namespace LocationFinder.UI
             Fill(x + w - t, y, t, h, c);
         }
 
+        private static readonly System.Collections.Generic.Dictionary<Color, Texture2D> _texCache =
+            new System.Collections.Generic.Dictionary<Color, Texture2D>();
+
         /// <summary>
-        /// A 1x1 texture that GUI.DrawTexture stretches to any rect.
+        /// A 1x1 texture that GUI.DrawTexture stretches to any rect, made once per colour and
+        /// reused by every later GUI event.
         /// </summary>
         private static Texture2D MakeTex(Color c)
         {
+            if (_texCache.TryGetValue(c, out Texture2D cached)) return cached;
             Texture2D t = new Texture2D(1, 1);
             t.SetPixel(0, 0, c);
             t.Apply();
+            _texCache[c] = t;
             return t;
         }
     }

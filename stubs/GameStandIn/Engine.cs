@@ -117,8 +117,11 @@ namespace StandIn
         {
             Time.deltaTime = dt;
             Time.time += dt;
+            Time.frameCount++;
             Input.s_down.Clear();
             Input.s_down.UnionWith(s_pendingKeys);
+            var keyEvents = new List<KeyCode>();
+            foreach (var key in s_pendingKeys) if (key < KeyCode.Mouse0) keyEvents.Add(key);
             Input.s_mouseX = s_pendingMouseX;
             Input.s_mouseY = s_pendingMouseY;
             s_pendingKeys.Clear();
@@ -138,6 +141,16 @@ namespace StandIn
                 if (!Step(r)) s_routines.Remove(r);
             }
             foreach (var mb in all) if (mb != null) Call(mb, "LateUpdate");
+            // Each key pressed in the frame reaches OnGUI as a KeyDown event, as in Unity, then the
+            // Repaint pass draws and takes the clicks.
+            foreach (var key in keyEvents)
+            {
+                Event.current.type = EventType.KeyDown;
+                Event.current.keyCode = key;
+                foreach (var mb in all) if (mb != null) Call(mb, "OnGUI");
+            }
+            Event.current.type = EventType.Repaint;
+            Event.current.keyCode = KeyCode.None;
             foreach (var mb in all) if (mb != null) Call(mb, "OnGUI");
             if (TextScreen.s_clicks.Count > 0)
             {
@@ -176,11 +189,11 @@ namespace StandIn
 
         internal static void Line(string text)
         {
-            if (string.IsNullOrEmpty(text)) return;
+            if (string.IsNullOrEmpty(text) || Event.current.type != EventType.Repaint) return;
             // A shadowed label is drawn twice in the same place; the screen shows it once.
             if (s_lines.Count == 0 || s_lines[s_lines.Count - 1] != text) s_lines.Add(text);
         }
-        internal static bool TakeClick(string text) => s_clicks.Remove(text.Trim());
+        internal static bool TakeClick(string text) => Event.current.type == EventType.Repaint && s_clicks.Remove(text.Trim());
         internal static void EndPass() { s_last = s_lines; s_lines = new List<string>(); }
     }
 }

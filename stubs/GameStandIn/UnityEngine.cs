@@ -146,6 +146,7 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
+        public static int frameCount { get; internal set; }
     }
 
     public static class Application
@@ -257,7 +258,7 @@ namespace UnityEngine
 
     public enum EventType { MouseDown, MouseUp, KeyDown, KeyUp, Repaint, Layout }
 
-    /// <summary>The text IMGUI only runs Repaint passes; keys reach the plug-in through Input.</summary>
+    /// <summary>The text IMGUI runs a KeyDown pass for each key pressed in the frame, then a Repaint pass.</summary>
     public class Event
     {
         public static Event current { get; } = new Event();
@@ -296,7 +297,7 @@ namespace UnityEngine
         }
         public static string TextField(Rect r, string text, GUIStyle style)
         {
-            if (TextScreen.s_typed != null) { text = TextScreen.s_typed; TextScreen.s_typed = null; }
+            if (TextScreen.s_typed != null && Event.current.type == EventType.Repaint) { text = TextScreen.s_typed; TextScreen.s_typed = null; }
             TextScreen.Line("<" + text + ">");
             return text;
         }
