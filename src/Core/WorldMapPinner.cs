@@ -1200,8 +1200,8 @@ namespace LocationFinder.Core
                         // icon.
                         if (!drop.m_prefab.name.StartsWith("Trophy", StringComparison.OrdinalIgnoreCase)) continue;
                         var item = drop.m_prefab.GetComponent<ItemDrop>();
-                        var icons0 = item?.m_itemData?.m_shared?.m_icons;
-                        if (icons0 != null && icons0.Length > 0) { _spriteCache[key] = icons0[0]; return icons0[0]; }
+                        var icons = item?.m_itemData?.m_shared?.m_icons;
+                        if (icons != null && icons.Length > 0) { _spriteCache[key] = icons[0]; return icons[0]; }
                     }
             }
             catch { }
@@ -1374,15 +1374,15 @@ namespace LocationFinder.Core
                 // Object and chest keys continue "|<x>_<z>" and x starts with a digit or '-', so
                 // "|c" turns up only in creature keys such as "qf_<id>|c12345".
                 bool creatureKey = kvp.Key.IndexOf("|c", StringComparison.Ordinal) >= 0;
-                // Despite its name this holds for any Quick Find pin within 60 m of the player on
-                // the ground plane (squared, 3600). Beyond that range an unseen object may just be
-                // unloaded, so its pin is left alone.
-                bool chestKey = player != null && kvp.Value != null
+                // Holds for any Quick Find pin within 60 m of the player on the ground plane
+                // (squared, 3600). Beyond that range an unseen object may just be unloaded, so its
+                // pin is left alone.
+                bool nearPlayer = player != null && kvp.Value != null
                     && new Vector2(kvp.Value.m_pos.x - player.transform.position.x, kvp.Value.m_pos.z - player.transform.position.z).sqrMagnitude < 60f * 60f;
                 // Only pins of active chest entries near the player are kept here and marked
                 // checked. Any other unseen pin near the player, and every unseen creature pin, is
                 // removed below.
-                if (!creatureKey && chestKey && IsChestPinKey(kvp.Key))
+                if (!creatureKey && nearPlayer && IsChestPinKey(kvp.Key))
                 {
                     // chest we're standing at is now empty — keep the pin, mark it checked
                     if (kvp.Value != null && !kvp.Value.m_checked)
@@ -1392,7 +1392,7 @@ namespace LocationFinder.Core
                     }
                     continue;
                 }
-                if (creatureKey || chestKey)
+                if (creatureKey || nearPlayer)
                 {
                     if (stalePins == null) stalePins = new List<string>();
                     stalePins.Add(kvp.Key);
@@ -1585,7 +1585,7 @@ namespace LocationFinder.Core
             Minimap.PinType pinType = Minimap.PinType.Icon3)
         {
             // Icon3 pin, not saved and not checked; SetPinsSaved can change the saved flag later.
-            var pos2  = Minimap.instance.AddPin(pos, pinType, label,
+            var pin   = Minimap.instance.AddPin(pos, pinType, label,
                             false, false, 0L, default);
 
             if (!string.IsNullOrEmpty(iconPrefabName))
@@ -1593,14 +1593,14 @@ namespace LocationFinder.Core
                 var sprite = GetSpriteForPrefab(iconPrefabName);
                 if (sprite != null)
                 {
-                    pos2.m_icon = sprite;
+                    pin.m_icon = sprite;
                     LocationFinderPlugin.Log.LogInfo($"[LocationFinder] Icon set: '{iconPrefabName}' -> '{sprite.name}'");
                 }
                 else
                     LocationFinderPlugin.Log.LogInfo($"[LocationFinder] Icon MISS: '{iconPrefabName}'");
             }
 
-            return pos2;
+            return pin;
         }
 
         private static FieldInfo FindLocationInstancesField()
