@@ -501,8 +501,8 @@ namespace LocationFinder.Core
             // Registers once per ZRoutedRpc instance. The same instance is skipped, while a new
             // one is registered again. The RPC names must match on the server and the client.
             if (rpc == null || rpc == _rpcRegisteredOn) return;
-            rpc.Register("TelmeRa_LF_RequestLocations", new Action<long>(RPC_Request));
-            rpc.Register<ZPackage>("TelmeRa_LF_Locations", new Action<long, ZPackage>(RPC_Locations));
+            rpc.Register(LocationSync.RpcRequest, new Action<long>(RPC_Request));
+            rpc.Register<ZPackage>(LocationSync.RpcResponse, new Action<long, ZPackage>(RPC_Locations));
             _rpcRegisteredOn = rpc;
         }
 
@@ -521,7 +521,7 @@ namespace LocationFinder.Core
             // going until its attempts run out.
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
             if (_locationCache.Count == 0) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TelmeRa_LF_Locations", LocationSync.Build(_locationCache));
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, LocationSync.RpcResponse, LocationSync.Build(_locationCache));
         }
 
         private static void RPC_Locations(long sender, ZPackage pkg)
@@ -570,7 +570,7 @@ namespace LocationFinder.Core
                 MethodInfo getId = rpc?.GetType().GetMethod("GetServerPeerID", flags);
                 if (getId != null) return (long)getId.Invoke(rpc, null);
                 var net = ZNet.instance;
-                MethodInfo getPeer = ((object)net)?.GetType().GetMethod("GetServerPeer", flags);
+                MethodInfo getPeer = net?.GetType().GetMethod("GetServerPeer", flags);
                 object peer = getPeer?.Invoke(net, null);
                 if (peer == null) return 0L;
                 FieldInfo uidField = peer.GetType().GetField("m_uid", flags);
@@ -604,7 +604,7 @@ namespace LocationFinder.Core
                 long serverId = (requestsSent < 2 && rpc != null) ? GetServerPeerId() : 0L;
                 if (serverId != 0L)
                 {
-                    rpc.InvokeRoutedRPC(serverId, "TelmeRa_LF_RequestLocations");
+                    rpc.InvokeRoutedRPC(serverId, LocationSync.RpcRequest);
                     requestsSent++;
                     LocationFinderPlugin.Log.LogInfo($"[LocationFinder] Requested location data from server ({requestsSent}/2).");
                 }
@@ -1120,7 +1120,7 @@ namespace LocationFinder.Core
             if (pickableBase.StartsWith("Pickable_", StringComparison.OrdinalIgnoreCase))
                 pickableBase = pickableBase.Substring(9);
 
-            // 1a. ZNetScene prefab: the pickable's item, then the prefab's own ItemDrop
+            // ZNetScene prefab: the pickable's item, then the prefab's own ItemDrop
             if (ZNetScene.instance != null)
             {
                 // Lookup order: the ZNetScene prefab by full name, then by base name. Then the
@@ -1146,7 +1146,7 @@ namespace LocationFinder.Core
                 }
             }
 
-            // 1b. ObjectDB item prefabs
+            // ObjectDB item prefabs
             if (ObjectDB.instance != null)
             {
                 var itemPrefab = ObjectDB.instance.GetItemPrefab(prefabName)
