@@ -419,9 +419,9 @@ namespace LocationFinder.UI
             // whole ticked set. Unticking everything passes an empty list.
             if (changed)
             {
-                int watched = WorldMapPinner.SetQuickFind(chosen);
+                WorldMapPinner.SetQuickFind(chosen);
                 _searchStatus = chosen.Count == 0 ? "" : $"Watching {chosen.Count} thing(s).";
-                _statusTimer  = 4f;
+                _statusTimer  = StatusDuration;
             }
         }
 
@@ -483,7 +483,6 @@ namespace LocationFinder.UI
                 "DragonEgg","AncientSeed","WitheredBone","GoblinTotem","BellFragment","DvergrKeyFragment",
                 "Obsidian","Coins","Ruby","Amber","AxeHead1","AxeHead2" };
             GUIStyle qs  = new GUIStyle(_subStyle) { alignment = TextAnchor.MiddleLeft, normal = { textColor = new Color(0.85f,0.85f,0.85f,1f) } };
-            GUIStyle qsR = new GUIStyle(qs);
 
             // Both columns start right at qy (after the 4px gap above), 18px lines
             for (int i = 0; i < left.Length; i++)
@@ -516,15 +515,15 @@ namespace LocationFinder.UI
             _searchedFrame = Time.frameCount;
             // Whitespace-only input counts as empty.
             string term = _searchInput.Trim();
-            if (string.IsNullOrEmpty(term)) { _searchStatus = "Enter a location name."; _statusTimer = 4f; return; }
-            if (!WorldMapPinner.IsReady)    { _searchStatus = "Still loading world data..."; _statusTimer = 4f; return; }
+            if (string.IsNullOrEmpty(term)) { _searchStatus = "Enter a location name."; _statusTimer = StatusDuration; return; }
+            if (!WorldMapPinner.IsReady)    { _searchStatus = "Still loading world data..."; _statusTimer = StatusDuration; return; }
 
             // A negative count means the pinner was not ready, and zero means no match.
             int count = WorldMapPinner.SearchAndPin(term);
             if (count < 0)   _searchStatus = "Not ready yet.";
             else if (count == 0) _searchStatus = $"Nothing found for '{term}'.";
             else _searchStatus = $"Pinned {count} result(s) for '{term}'.";
-            _statusTimer = 4f;
+            _statusTimer = StatusDuration;
         }
 
         // ── Drawing helpers ───────────────────────────────────────────────────
